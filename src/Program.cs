@@ -1,0 +1,16 @@
+using System;
+
+namespace exetextpatcher
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            // The settings file is looked up in the working directory.
+            ExePatcher patcher = new ExePatcher("exepatchconfig.txt");
+
+            Console.WriteLine("Done");
+            Console.ReadKey();
+        }
+    }
+}
