@@ -103,6 +103,8 @@ namespace exetextpatcher
 
         Encoding GetEncodingMode()
         {
+            // Code page 932 (Shift-JIS) is only found once the code-page encodings are registered.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // The first true flag wins in this order; with none set, UTF-8 is used.
             if (configOptions.ContainsKey("useutf8") && configOptions["useutf8"].ToLower() == "true") return Encoding.UTF8;
             if (configOptions.ContainsKey("useunicode") && configOptions["useunicode"].ToLower() == "true") return Encoding.Unicode;
@@ -197,8 +199,8 @@ namespace exetextpatcher
         void PatchPointers()
         {
             // Every byte offset is tried, not just aligned ones, so a pointer stored at any
-            // alignment is found; the last four bytes are never read as a start.
-            for(int i = 0; i < ms.Length-4;i++)
+            // alignment is found, up to the last four bytes of the file.
+            for(int i = 0; i <= ms.Length-4;i++)
             {
                 ms.Seek(i, SeekOrigin.Begin);
                 int val = br.ReadInt32();
