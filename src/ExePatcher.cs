@@ -143,13 +143,13 @@ namespace exetextpatcher
             // Only a lowercase "0x" prefix is removed; the rest must be plain hex digits.
             if (val.StartsWith("0x")) val = val.Substring(2);
 
-            int temp;
-            if(!int.TryParse(val, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out temp))
+            int address;
+            if(!int.TryParse(val, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out address))
             {
                 throw new Exception("Could not convert "+key+" value to proper address.");
             }
 
-            return temp;
+            return address;
         }
 
         void ReadPatchLine(string line)
@@ -243,8 +243,8 @@ namespace exetextpatcher
         void FinishUpdate()
         {
             bw.Flush();
-            byte[] newelf = ms.ToArray();
-            File.WriteAllBytes(configOptions["destexe"], newelf);
+            byte[] newexe = ms.ToArray();
+            File.WriteAllBytes(configOptions["destexe"], newexe);
         }
 
 
