@@ -170,7 +170,7 @@ namespace exetextpatcher
             int address;
             if(!int.TryParse(args[0].Substring(2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out address)) throw new Exception("Could not parse address on line: " + line);
 
-            if (offsetUpdates.ContainsKey(address+virtualoffset)) throw new Exception("Cannot re-add address 0x" + (address).ToString("X") + ", it has already been assigned.");
+            if (offsetUpdates.ContainsKey(address+virtualoffset)) throw new Exception("Cannot re-add address 0x" + address.ToString("X") + ", it has already been assigned.");
             // Keys are file addresses plus VirtualOffset, matching the pointer values stored in
             // the executable; values are where the text lands plus OutputVirtual. With
             // VirtualOffset 0x400000, a line for 0x1234 matches a stored 0x401234.

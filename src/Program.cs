@@ -7,7 +7,7 @@ namespace exetextpatcher
         static void Main(string[] args)
         {
             // The settings file is looked up in the working directory.
-            ExePatcher patcher = new ExePatcher("exepatchconfig.txt");
+            new ExePatcher("exepatchconfig.txt");
 
             Console.WriteLine("Done");
             Console.ReadKey();
